@@ -1,0 +1,9 @@
+namespace SaltyChat.Model
+{
+    public enum Error
+    {
+        None,
+        InvalidJson,
+        NotConnectedToServer,
+    }
+}

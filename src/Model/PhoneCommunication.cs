@@ -1,0 +1,7 @@
+namespace SaltyChat.Model
+{
+    public class PhoneCommunication
+    {
+        public string Name { get; set; }
+    }
+}

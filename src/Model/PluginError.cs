@@ -1,0 +1,12 @@
+namespace SaltyChat.Model
+{
+    public class PluginError
+    {
+        public Error Error { get; set; }
+
+        public PluginError(Error error)
+        {
+            Error = error;
+        }
+    }
+}
