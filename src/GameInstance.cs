@@ -1,5 +1,6 @@
 using SaltyChat.Model;
 using System;
+using System.Linq;
 using TeamSpeak;
 using Error = SaltyChat.Model.Error;
 
@@ -22,19 +23,115 @@ namespace SaltyChat
 
         internal DateTime LastPong { get; private set; } = DateTime.Now;
 
+        private bool _isReady;
+        private bool _isMicrophoneMuted;
+        private bool _isMicrophoneEnabled;
+        private bool _isSoundMuted;
+        private bool _isSoundEnabled;
+
+        /// <summary>
+        /// Registers the instance and connects it when the host already has a connection to its
+        /// server; otherwise it connects on OnServerConnect.
+        /// </summary>
         internal Error Initiate()
         {
             Base.AddGameInstance(this);
+
+            Server server = Server.GetServers().FirstOrDefault(s => s.UniqueIdentifier is string uniqueIdentifier && uniqueIdentifier == ServerUniqueIdentifier);
+            if (server == null)
+                return Error.NotConnectedToServer;
+
+            OnServerConnect(server);
             return Error.None;
         }
 
-        internal void OnServerConnect(Server server) { }
-        internal void OnServerDisconnect() { }
-        internal void OnChannelMove(Client client, Channel oldChannel, Channel newChannel) { }
-        internal void OnClientVariableUpdate(ClientProperty property, string value) { }
-        internal void OnTalkStatusChange(Client client, bool isTalking, bool isWhisper) { }
-        internal void OnPing() { }
-        internal void OnPong() { }
+        internal void OnServerConnect(Server server)
+        {
+            ServerConnectionHandle = server.Id;
+            server.SetSelfVariable(ClientProperty.CLIENT_NICKNAME, Name);
+
+            _isMicrophoneMuted = server.GetSelfVariable(ClientProperty.CLIENT_INPUT_MUTED);
+            _isMicrophoneEnabled = server.GetSelfVariable(ClientProperty.CLIENT_INPUT_HARDWARE);
+            _isSoundMuted = server.GetSelfVariable(ClientProperty.CLIENT_OUTPUT_MUTED);
+            _isSoundEnabled = server.GetSelfVariable(ClientProperty.CLIENT_OUTPUT_HARDWARE);
+
+            Client localClient = server.LocalClient;
+            TeamSpeak.Base.TS3Functions.requestClientMove(server.Id, localClient.Id, ChannelId, ChannelPassword ?? "", null);
+            _isReady = localClient.Channel?.Id == ChannelId;
+
+            SendInstanceState();
+        }
+
+        internal void OnServerDisconnect()
+        {
+            ServerConnectionHandle = 0;
+            _isReady = false;
+            SendInstanceState();
+        }
+
+        internal void OnChannelMove(Client client, Channel oldChannel, Channel newChannel)
+        {
+            if (client.Id != client.Server.LocalClient?.Id)
+                return;
+
+            _isReady = newChannel.Id == ChannelId;
+            SendInstanceState();
+        }
+
+        /// <summary>
+        /// The own mic and sound flags; "1" is true.
+        /// </summary>
+        internal void OnClientVariableUpdate(ClientProperty property, string value)
+        {
+            switch (property)
+            {
+                case ClientProperty.CLIENT_INPUT_MUTED:
+                    _isMicrophoneMuted = value == "1";
+                    break;
+                case ClientProperty.CLIENT_INPUT_HARDWARE:
+                    _isMicrophoneEnabled = value == "1";
+                    break;
+                case ClientProperty.CLIENT_OUTPUT_MUTED:
+                    _isSoundMuted = value == "1";
+                    break;
+                case ClientProperty.CLIENT_OUTPUT_HARDWARE:
+                    _isSoundEnabled = value == "1";
+                    break;
+                default:
+                    return;
+            }
+
+            SendInstanceState();
+        }
+
+        internal void OnTalkStatusChange(Client client, bool isTalking, bool isWhisper)
+        {
+            Base.WebSocket.Broadcast(new PluginCommand(Command.TalkStateChange, ServerUniqueIdentifier, new TalkState { Name = client.Name, IsTalking = isTalking }));
+        }
+
+        internal void OnPing()
+        {
+            Base.WebSocket.Broadcast(new PluginCommand(Command.Pong, ServerUniqueIdentifier));
+        }
+
+        internal void OnPong()
+        {
+            LastPong = DateTime.Now;
+        }
+
+        private void SendInstanceState()
+        {
+            Base.WebSocket.Broadcast(new PluginCommand(Command.InstanceState, ServerUniqueIdentifier, new InstanceState
+            {
+                IsConnectedToServer = ServerConnectionHandle != 0,
+                IsReady = _isReady,
+                IsMicrophoneMuted = _isMicrophoneMuted,
+                IsMicrophoneEnabled = _isMicrophoneEnabled,
+                IsSoundMuted = _isSoundMuted,
+                IsSoundEnabled = _isSoundEnabled,
+            }));
+        }
+
         internal void OnSelfStateUpdate(SelfState selfState) { }
         internal void OnPlayerStateUpdate(PlayerState playerState) { }
         internal void OnPlayerRemove(PlayerState playerState) { }

@@ -29,7 +29,7 @@ namespace SaltyChat.Model
 
         internal T ConvertParameter<T>()
         {
-            return Parameter.ToObject<T>();
+            return Parameter == null ? default(T) : Parameter.ToObject<T>();
         }
     }
 }
