@@ -1,6 +1,8 @@
 using SaltyChat.Model;
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
+using System.Numerics;
 using TeamSpeak;
 using Error = SaltyChat.Model.Error;
 
@@ -28,6 +30,10 @@ namespace SaltyChat
         private bool _isMicrophoneEnabled;
         private bool _isSoundMuted;
         private bool _isSoundEnabled;
+
+        private SelfState _selfState;
+        private readonly ConcurrentDictionary<string, PlayerState> _playerStates = new ConcurrentDictionary<string, PlayerState>();
+        private readonly ConcurrentDictionary<string, float> _megaphoneRanges = new ConcurrentDictionary<string, float>();
 
         /// <summary>
         /// Registers the instance and connects it when the host already has a connection to its
@@ -119,6 +125,57 @@ namespace SaltyChat
             LastPong = DateTime.Now;
         }
 
+        /// <summary>
+        /// The host's listener gets the own position, facing the compass heading Rotation, with Z up.
+        /// </summary>
+        internal void OnSelfStateUpdate(SelfState selfState)
+        {
+            _selfState = selfState;
+
+            double rotation = selfState.Rotation * Math.PI / 180;
+            Vector3 forward = new Vector3((float) Math.Sin(rotation), (float) Math.Cos(rotation), 0);
+            new Server(ServerConnectionHandle).Set3DListener(Base.Configuration.Is3dEnabled ? selfState.Position : Vector3.Zero, forward, Vector3.UnitZ);
+        }
+
+        internal void OnPlayerStateUpdate(PlayerState playerState)
+        {
+            _playerStates[playerState.Name] = playerState;
+            new Server(ServerConnectionHandle).Clients.FirstOrDefault(c => c.Name == playerState.Name)?.SetPosition(Base.Configuration.Is3dEnabled ? playerState.Position : Vector3.Zero);
+        }
+
+        internal void OnPlayerRemove(PlayerState playerState)
+        {
+            _playerStates.TryRemove(playerState.Name, out _);
+        }
+
+        /// <summary>
+        /// 1 - distance / range from the game positions, where range is the player's megaphone range
+        /// while it uses one, else its voice range; 0 at or past range and for a client with no state.
+        /// </summary>
+        internal void On3dRolloffCalculation(Client client, float distance, ref float volume)
+        {
+            string name = client.Name;
+            if (name == null || !_playerStates.TryGetValue(name, out PlayerState playerState))
+            {
+                volume = 0;
+                return;
+            }
+
+            float range = _megaphoneRanges.TryGetValue(name, out float megaphoneRange) ? megaphoneRange : playerState.VoiceRange;
+            float gameDistance = Vector3.Distance(playerState.Position, _selfState?.Position ?? Vector3.Zero);
+            volume = gameDistance >= range ? 0 : 1 - gameDistance / range;
+        }
+
+        internal void OnMegaphoneCommunicationUpdate(MegaphoneCommunication megaphoneCommunication)
+        {
+            _megaphoneRanges[megaphoneCommunication.Name] = megaphoneCommunication.Range;
+        }
+
+        internal void OnStopMegaphoneCommunication(MegaphoneCommunication megaphoneCommunication)
+        {
+            _megaphoneRanges.TryRemove(megaphoneCommunication.Name, out _);
+        }
+
         private void SendInstanceState()
         {
             Base.WebSocket.Broadcast(new PluginCommand(Command.InstanceState, ServerUniqueIdentifier, new InstanceState
@@ -132,10 +189,6 @@ namespace SaltyChat
             }));
         }
 
-        internal void OnSelfStateUpdate(SelfState selfState) { }
-        internal void OnPlayerStateUpdate(PlayerState playerState) { }
-        internal void OnPlayerRemove(PlayerState playerState) { }
-        internal void On3dRolloffCalculation(Client client, float distance, ref float volume) { }
         internal void OnEditPlaybackVoiceDataEvent(Client client, IntPtr samples, int sampleCount, int channels) { }
         internal void OnEditPostProcessVoiceDataEvent(Client client, IntPtr samples, int sampleCount, int channels, IntPtr channelSpeakerArray, IntPtr channelFillMask) { }
         internal void OnEditMixedPlaybackVoiceDataEvent(IntPtr samples, int sampleCount, int channels, IntPtr channelSpeakerArray, IntPtr channelFillMask) { }
@@ -148,8 +201,6 @@ namespace SaltyChat
         internal void OnAddRadioChannelMember(RadioChannelMember radioChannelMember) { }
         internal void OnUpdateRadioChannelMembers(RadioChannelMemberUpdate radioChannelMemberUpdate) { }
         internal void OnRemoveRadioChannelMember(RadioChannelMember radioChannelMember) { }
-        internal void OnMegaphoneCommunicationUpdate(MegaphoneCommunication megaphoneCommunication) { }
-        internal void OnStopMegaphoneCommunication(MegaphoneCommunication megaphoneCommunication) { }
         internal void PlaySound(Sound sound) { }
         internal void StopSound(Sound sound) { }
     }
