@@ -131,10 +131,12 @@ namespace Host
                         Marshal.FreeHGlobal(newValue);
                         break;
                     case "voice":
-                        Print(Voice(ushort.Parse(words[1]), words.Length > 2 ? short.Parse(words[2]) : (short) 10000));
+                        var voice = Voice(ushort.Parse(words[1]), words.Length > 2 ? short.Parse(words[2]) : (short) 10000);
+                        Print($"voice {words[1]} {Clients[ushort.Parse(words[1])].Nickname}: volume {voice.Volume:0.00} | playback peak {voice.Before} -> {voice.Playback} | post-process L {voice.Playback} R {voice.Playback} -> L {voice.Left} R {voice.Right} fill {voice.FillMask}");
                         break;
                     case "capture":
-                        Print(Capture(words.Length > 1 ? short.Parse(words[1]) : (short) 10000));
+                        var capture = Capture(words.Length > 1 ? short.Parse(words[1]) : (short) 10000);
+                        Print($"capture: peak {capture.Before} -> {capture.After} edited {capture.Edited}");
                         break;
                     case "info":
                         string data = null;
@@ -174,7 +176,7 @@ namespace Host
         /// A voice buffer of client clientId through the plugin's rolloff, then playback (mono) and,
         /// spread to both front speakers, post-process.
         /// </summary>
-        public string Voice(ushort clientId, short amplitude)
+        public (float Volume, int Before, int Playback, int Left, int Right, uint FillMask) Voice(ushort clientId, short amplitude)
         {
             float volume = 1;
             TeamSpeakCallback.OnCustom3dRolloffCalculationClient(Handle, clientId, Vector3.Distance(Clients[clientId].Position, ListenerPosition), ref volume);
@@ -187,7 +189,7 @@ namespace Host
             for (int i = 0; i < Frames; i++)
                 stereo[2 * i] = stereo[2 * i + 1] = mono[i];
 
-            int left = Peak(stereo, 2, 0), right = Peak(stereo, 2, 1);
+            int playback = Peak(stereo, 2, 0);
             uint[] speakers = { (uint) Speaker.SPEAKER_FRONT_LEFT, (uint) Speaker.SPEAKER_FRONT_RIGHT };
             uint[] fillMask = { 0b11 };
             GCHandle speakersHandle = GCHandle.Alloc(speakers, GCHandleType.Pinned), fillMaskHandle = GCHandle.Alloc(fillMask, GCHandleType.Pinned);
@@ -195,19 +197,19 @@ namespace Host
             speakersHandle.Free();
             fillMaskHandle.Free();
 
-            return $"voice {clientId} {Clients[clientId].Nickname}: volume {volume:0.00} | playback peak {before} -> {left} | post-process L {left} R {right} -> L {Peak(stereo, 2, 0)} R {Peak(stereo, 2, 1)} fill {fillMask[0]}";
+            return (volume, before, playback, Peak(stereo, 2, 0), Peak(stereo, 2, 1), fillMask[0]);
         }
 
         /// <summary>
         /// A captured buffer of the own microphone through the plugin.
         /// </summary>
-        public string Capture(short amplitude)
+        public (int Before, int After, int Edited) Capture(short amplitude)
         {
             short[] mono = Signal(amplitude, 1);
             int before = Peak(mono, 1, 0);
             int edited = 0;
             WithPointer(mono, samples => TeamSpeakCallback.OnEditCapturedVoiceDataEvent(Handle, samples, Frames, 1, ref edited));
-            return $"capture: peak {before} -> {Peak(mono, 1, 0)} edited {edited}";
+            return (before, Peak(mono, 1, 0), edited);
         }
 
         /// <summary>
@@ -350,10 +352,11 @@ namespace Host
                 playWaveFileHandle = (ulong handle, string path, int loop, out ulong waveHandle) =>
                 {
                     bool ok = IsServer(handle) && File.Exists(path);
+                    string wave = path + (loop == 1 ? " looped" : "");
                     waveHandle = ok ? ++_lastWave : 0;
                     if (ok)
-                        Waves[waveHandle] = path;
-                    return Call($"play wave {waveHandle} {path}{(loop == 1 ? " looped" : "")}", ok);
+                        Waves[waveHandle] = wave;
+                    return Call($"play wave {waveHandle} {wave}", ok);
                 },
                 closeWaveFileHandle = (handle, waveHandle) => Call($"close wave {waveHandle}", Waves.TryRemove(waveHandle, out _)),
                 getPermissionIDByName = (ulong handle, string name, ref uint result) =>
