@@ -181,6 +181,9 @@ namespace SaltyChat
                     new SettingsWindow().ShowDialog();
                     SaveConfiguration();
                     break;
+                case MenuWindow.Troubleshooting:
+                    new TroubleshootingWindow().ShowDialog();
+                    break;
                 case MenuWindow.TermsOfUse:
                     new TermsWindow().ShowDialog();
                     break;
