@@ -40,6 +40,7 @@ namespace Tests
                 session.Stop();
 
                 Assert.True(game.WaitClosed());
+                Assert.True(session.Logged("WebSocketOnClose: ID"));
                 Assert.True((bool) session.Config["AccptedTerms300"]);
             }
         }

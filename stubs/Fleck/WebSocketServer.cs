@@ -54,11 +54,12 @@ namespace Fleck
 
             public Guid Id { get; } = Guid.NewGuid();
 
-            public string ClientIpAddress => Behavior.Context.UserEndPoint.Address.ToString();
+            // Read when the connection opens: the socket is gone by OnClose.
+            public string ClientIpAddress { get; internal set; }
 
-            public int ClientPort => Behavior.Context.UserEndPoint.Port;
+            public int ClientPort { get; internal set; }
 
-            public string Origin => Behavior.Context.Origin;
+            public string Origin { get; internal set; }
 
             internal readonly ConnectionBehavior Behavior;
 
@@ -91,7 +92,13 @@ namespace Fleck
 
             internal void SendText(string message) => Send(message);
 
-            protected override void OnOpen() => _connection.OnOpen();
+            protected override void OnOpen()
+            {
+                _connection.ClientIpAddress = Context.UserEndPoint.Address.ToString();
+                _connection.ClientPort = Context.UserEndPoint.Port;
+                _connection.Origin = Context.Origin;
+                _connection.OnOpen();
+            }
 
             protected override void OnClose(CloseEventArgs e) => _connection.OnClose();
 
