@@ -133,7 +133,7 @@ namespace Tests
         [Fact]
         public void AnInstanceIsPingedAndDroppedOnceItsGameStopsAnswering()
         {
-            using (var session = new Session("{\"AccptedTerms300\": true, \"InstanceTimeout\": 1}"))
+            using (var session = new Session("{\"AccptedTerms300\": true, \"InstanceTimeout\": 2}"))
             using (var game = new Game())
             {
                 Initiate(game);
@@ -144,7 +144,7 @@ namespace Tests
                 }
 
                 game.Sync();
-                Thread.Sleep(2500);
+                Thread.Sleep(3500);
 
                 game.Send(Command.Ping);
                 Assert.Null(game.Receive(Command.Pong, 1000));
