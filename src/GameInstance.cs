@@ -219,18 +219,12 @@ namespace SaltyChat
         /// </summary>
         internal unsafe void OnEditPostProcessVoiceDataEvent(Client client, IntPtr samples, int sampleCount, int channels, IntPtr channelSpeakerArray, IntPtr channelFillMask)
         {
-            switch (VoiceOf(client.Name))
-            {
-                case Voice.Phone:
-                    Place(Base.Configuration.PhoneOffset, (short*) samples, sampleCount, channels, (uint*) channelSpeakerArray, (uint*) channelFillMask);
-                    break;
-                case Voice.PrimaryRadio:
-                    Place(Base.Configuration.RadioOffset, (short*) samples, sampleCount, channels, (uint*) channelSpeakerArray, (uint*) channelFillMask);
-                    break;
-                case Voice.SecondaryRadio:
-                    Place(Base.Configuration.SecondaryRadioOffset, (short*) samples, sampleCount, channels, (uint*) channelSpeakerArray, (uint*) channelFillMask);
-                    break;
-            }
+            Voice voice = VoiceOf(client.Name);
+            if (voice == Voice.Proximity)
+                return;
+
+            StereoMode stereoMode = voice == Voice.Phone ? Base.Configuration.PhoneOffset : voice == Voice.PrimaryRadio ? Base.Configuration.RadioOffset : Base.Configuration.SecondaryRadioOffset;
+            Place(stereoMode, (short*) samples, sampleCount, channels, (uint*) channelSpeakerArray, (uint*) channelFillMask);
         }
 
         /// <summary>
