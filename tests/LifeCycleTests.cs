@@ -8,33 +8,23 @@ namespace Tests
 {
     public class LifeCycleTests
     {
-        internal static void Initiate(Game game, string name = "Alice", ulong channelId = 2, string server = HostStandIn.ServerUniqueIdentifier)
-        {
-            game.Send(Command.Initiate, new { ServerUniqueIdentifier = server, Name = name, ChannelId = channelId, ChannelPassword = "" }, server);
-        }
-
-        internal static JObject InstanceState(Game game, string server = HostStandIn.ServerUniqueIdentifier, int milliseconds = 3000)
-        {
-            return (JObject) game.Receive(m => (int) m["Command"] == (int) Command.InstanceState && (string) m["ServerUniqueIdentifier"] == server, milliseconds)?["Parameter"];
-        }
-
         [Fact]
         public void InitiateBeforeTheHostConnectsIsRefusedThenConnectsWithTheServer()
         {
             using (var session = new Session())
             using (var game = new Game())
             {
-                Initiate(game);
+                game.Initiate();
                 Assert.Equal((int) Error.NotConnectedToServer, (int) game.Receive(m => m["Error"] != null)["Error"]);
 
                 session.Host.Execute("connect");
 
-                JObject state = InstanceState(game);
+                JObject state = game.InstanceState();
                 Assert.True((bool) state["IsConnectedToServer"]);
                 Assert.True((bool) state["IsMicrophoneEnabled"]);
                 Assert.Equal("Alice", session.Host.Clients[HostStandIn.LocalClientId].Nickname);
                 Assert.Equal(2UL, session.Host.Clients[HostStandIn.LocalClientId].ChannelId);
-                Assert.True((bool) InstanceState(game)["IsReady"]);
+                Assert.True((bool) game.InstanceState()["IsReady"]);
             }
         }
 
@@ -45,14 +35,14 @@ namespace Tests
             using (var game = new Game())
             {
                 session.Host.Execute("connect");
-                Initiate(game, "Alice");
-                Initiate(game, "Bob", 3);
+                game.Initiate("Alice");
+                game.Initiate("Bob", 3);
                 game.Sync();
                 Assert.Equal("Bob", session.Host.Clients[HostStandIn.LocalClientId].Nickname);
 
                 session.Host.Execute("flag input_muted 1");
-                Assert.True((bool) InstanceState(game)["IsMicrophoneMuted"]);
-                Assert.Null(InstanceState(game, HostStandIn.ServerUniqueIdentifier, 300));
+                Assert.True((bool) game.InstanceState()["IsMicrophoneMuted"]);
+                Assert.Null(game.InstanceState(HostStandIn.ServerUniqueIdentifier, 300));
             }
         }
 
@@ -71,25 +61,22 @@ namespace Tests
         public void DisconnectMovesAndOwnFlagsSendTheInstanceState()
         {
             using (var session = new Session())
-            using (var game = new Game())
+            using (var game = session.Join())
             {
-                session.Host.Execute("connect");
-                Initiate(game);
-                game.Sync();
-                while (InstanceState(game, HostStandIn.ServerUniqueIdentifier, 300) != null)
+                while (game.InstanceState(HostStandIn.ServerUniqueIdentifier, 300) != null)
                 {
                 }
 
                 session.Host.Execute("move 1 1");
-                Assert.False((bool) InstanceState(game)["IsReady"]);
+                Assert.False((bool) game.InstanceState()["IsReady"]);
                 session.Host.Execute("move 1 2");
-                Assert.True((bool) InstanceState(game)["IsReady"]);
+                Assert.True((bool) game.InstanceState()["IsReady"]);
                 session.Host.Execute("flag output_hardware 0");
-                Assert.False((bool) InstanceState(game)["IsSoundEnabled"]);
+                Assert.False((bool) game.InstanceState()["IsSoundEnabled"]);
                 session.Host.Execute("flag output_muted 1");
-                Assert.True((bool) InstanceState(game)["IsSoundMuted"]);
+                Assert.True((bool) game.InstanceState()["IsSoundMuted"]);
                 session.Host.Execute("disconnect");
-                Assert.False((bool) InstanceState(game)["IsConnectedToServer"]);
+                Assert.False((bool) game.InstanceState()["IsConnectedToServer"]);
             }
         }
 
@@ -97,15 +84,13 @@ namespace Tests
         public void InputHardwareTurnedOnIsZeroForTheInstancesOfOtherConnections()
         {
             using (var session = new Session())
-            using (var game = new Game())
+            using (var game = session.Join())
             {
-                session.Host.Execute("connect");
-                Initiate(game);
-                Initiate(game, "Alice", 2, "other-server");
+                game.Initiate("Alice", 2, "other-server");
                 game.Sync();
 
                 session.Host.Execute("flag input_hardware 1");
-                Assert.False((bool) InstanceState(game, "other-server")["IsMicrophoneEnabled"]);
+                Assert.False((bool) game.InstanceState("other-server")["IsMicrophoneEnabled"]);
             }
         }
 
@@ -113,12 +98,8 @@ namespace Tests
         public void TalkStatusReachesTheGameWithTheClientsName()
         {
             using (var session = new Session())
-            using (var game = new Game())
+            using (var game = session.Join())
             {
-                session.Host.Execute("connect");
-                session.Host.Execute("join 2 Bob");
-                Initiate(game);
-                game.Sync();
 
                 session.Host.Execute("talk 2 1");
                 JObject talking = game.Receive(Command.TalkStateChange);
@@ -136,7 +117,7 @@ namespace Tests
             using (var session = new Session("{\"AccptedTerms300\": true, \"InstanceTimeout\": 2}"))
             using (var game = new Game())
             {
-                Initiate(game);
+                game.Initiate();
                 for (int i = 0; i < 3; i++)
                 {
                     Assert.NotNull(game.Receive(Command.Ping));

@@ -8,16 +8,6 @@ namespace Tests
 {
     public class ProximityTests
     {
-        internal static Game Join(Session session)
-        {
-            session.Host.Execute("connect");
-            session.Host.Execute("join 2 Bob");
-            session.Host.Execute("join 3 Carl");
-            var game = new Game();
-            LifeCycleTests.Initiate(game);
-            return game;
-        }
-
         internal static object At(float x) => new { X = x, Y = 0, Z = 0 };
 
         internal static float Volume(ushort clientId)
@@ -31,7 +21,7 @@ namespace Tests
         public void BulkUpdateMovesTheHostsListenerAndClients()
         {
             using (var session = new Session())
-            using (var game = Join(session))
+            using (var game = session.Join())
             {
                 game.Send(Command.BulkUpdate, new
                 {
@@ -51,7 +41,7 @@ namespace Tests
         public void WithoutThreeDTheHostGetsTheOriginAndVolumesStay()
         {
             using (var session = new Session("{\"AccptedTerms300\": true, \"Is3dEnabled\": false}"))
-            using (var game = Join(session))
+            using (var game = session.Join())
             {
                 game.Send(Command.SelfStateUpdate, new { Position = At(1), Rotation = 0 });
                 game.Send(Command.PlayerStateUpdate, new { Name = "Bob", Position = At(6), VoiceRange = 10 });
@@ -67,7 +57,7 @@ namespace Tests
         public void VolumeFallsWithDistanceAndIsZeroAtRangeOrWithoutState()
         {
             using (var session = new Session())
-            using (var game = Join(session))
+            using (var game = session.Join())
             {
                 game.Send(Command.SelfStateUpdate, new { Position = At(0), Rotation = 0 });
                 game.Send(Command.PlayerStateUpdate, new { Name = "Bob", Position = At(5), VoiceRange = 10 });
@@ -90,7 +80,7 @@ namespace Tests
         public void AMegaphoneRangeHoldsUntilItStops()
         {
             using (var session = new Session())
-            using (var game = Join(session))
+            using (var game = session.Join())
             {
                 game.Send(Command.PlayerStateUpdate, new { Name = "Bob", Position = At(10), VoiceRange = 10 });
                 game.Send(Command.MegaphoneCommunicationUpdate, new { Name = "Bob", Range = 20 });

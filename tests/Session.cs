@@ -35,6 +35,20 @@ namespace Tests
 
         internal JObject Config => JObject.Parse(File.ReadAllText(ConfigFile));
 
+        /// <summary>
+        /// The host connected with Bob (2) and Carl (3) beside the own client, and a game initiated.
+        /// </summary>
+        internal Game Join()
+        {
+            Host.Execute("connect");
+            Host.Execute("join 2 Bob");
+            Host.Execute("join 3 Carl");
+            var game = new Game();
+            game.Initiate();
+            game.Sync();
+            return game;
+        }
+
         internal bool Logged(string text) => Eventually(() => Host.Log.Any(line => line.Contains(text)));
 
         internal void Stop()
@@ -104,6 +118,16 @@ namespace Tests
         }
 
         internal JObject Receive(Command command, int milliseconds = 3000) => Receive(m => (Command?) (int?) m["Command"] == command, milliseconds);
+
+        internal void Initiate(string name = "Alice", ulong channelId = 2, string server = global::Host.Host.ServerUniqueIdentifier)
+        {
+            Send(Command.Initiate, new { ServerUniqueIdentifier = server, Name = name, ChannelId = channelId, ChannelPassword = "" }, server);
+        }
+
+        internal JObject InstanceState(string server = global::Host.Host.ServerUniqueIdentifier, int milliseconds = 3000)
+        {
+            return (JObject) Receive(m => (int) m["Command"] == (int) Command.InstanceState && (string) m["ServerUniqueIdentifier"] == server, milliseconds)?["Parameter"];
+        }
 
         /// <summary>
         /// Waits until the plugin has handled what was sent before: it answers a Ping in order.

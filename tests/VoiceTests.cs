@@ -10,7 +10,7 @@ namespace Tests
         public void APhonePartnerIsLoudBandLimitedAndPlacedByPhoneOffset()
         {
             using (var session = new Session())
-            using (var game = ProximityTests.Join(session))
+            using (var game = session.Join())
             {
                 game.Send(Command.PlayerStateUpdate, new { Name = "Bob", Position = ProximityTests.At(50), VoiceRange = 10 });
                 game.Send(Command.PhoneCommunicationUpdate, new { Name = "Bob" });
@@ -31,7 +31,7 @@ namespace Tests
         public void RadioSendersOfTheOwnChannelsAreHeardWithinTowerRange()
         {
             using (var session = new Session("{\"AccptedTerms300\": true, \"SecondaryRadioOffset\": \"Stereo\"}"))
-            using (var game = ProximityTests.Join(session))
+            using (var game = session.Join())
             {
                 session.Host.Execute("join 4 Dave");
                 game.Send(Command.AddRadioChannelMember, new { Name = "Bob", IsPrimaryChannel = true });
@@ -67,7 +67,7 @@ namespace Tests
         public void ScriptDependentMicClicksFollowTheCommunication()
         {
             using (var session = new Session("{\"AccptedTerms300\": true, \"MicClickMode\": \"ScriptDependent\"}"))
-            using (var game = ProximityTests.Join(session))
+            using (var game = session.Join())
             {
                 game.Send(Command.RadioCommunicationUpdate, new { Name = "Bob", PlayMicClick = false });
                 game.Sync();
@@ -83,7 +83,7 @@ namespace Tests
         public void TheOwnMegaphoneEditsTheCapturedVoice()
         {
             using (var session = new Session())
-            using (var game = ProximityTests.Join(session))
+            using (var game = session.Join())
             {
                 game.Send(Command.MegaphoneCommunicationUpdate, new { Name = "Bob", Range = 30 });
                 game.Sync();
@@ -99,7 +99,7 @@ namespace Tests
         public void ASoundIsPlayedLoopedAndClosedByItsHandle()
         {
             using (var session = new Session())
-            using (var game = ProximityTests.Join(session))
+            using (var game = session.Join())
             {
                 game.Send(Command.PlaySound, new { Filename = "mic_click_on.wav", IsLoop = true, Handle = "siren" });
                 game.Sync();
