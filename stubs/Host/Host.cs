@@ -176,69 +176,50 @@ namespace Host
         /// A voice buffer of client clientId through the plugin's rolloff, then playback (mono) and,
         /// spread to both front speakers, post-process.
         /// </summary>
-        public (float Volume, int Before, int Playback, int Left, int Right, uint FillMask) Voice(ushort clientId, short amplitude)
+        public unsafe (float Volume, int Before, int Playback, int Left, int Right, uint FillMask) Voice(ushort clientId, short amplitude)
         {
             float volume = 1;
             TeamSpeakCallback.OnCustom3dRolloffCalculationClient(Handle, clientId, Vector3.Distance(Clients[clientId].Position, ListenerPosition), ref volume);
 
-            short[] mono = Signal(amplitude, 1);
+            short[] mono = Signal(amplitude);
             int before = Peak(mono, 1, 0);
-            WithPointer(mono, samples => TeamSpeakCallback.OnEditPlaybackVoiceDataEvent(Handle, clientId, samples, Frames, 1));
+            fixed (short* samples = mono)
+                TeamSpeakCallback.OnEditPlaybackVoiceDataEvent(Handle, clientId, (IntPtr) samples, Frames, 1);
 
-            short[] stereo = new short[Frames * 2];
-            for (int i = 0; i < Frames; i++)
-                stereo[2 * i] = stereo[2 * i + 1] = mono[i];
-
-            int playback = Peak(stereo, 2, 0);
+            short[] stereo = mono.SelectMany(sample => new[] { sample, sample }).ToArray();
             uint[] speakers = { (uint) Speaker.SPEAKER_FRONT_LEFT, (uint) Speaker.SPEAKER_FRONT_RIGHT };
-            uint[] fillMask = { 0b11 };
-            GCHandle speakersHandle = GCHandle.Alloc(speakers, GCHandleType.Pinned), fillMaskHandle = GCHandle.Alloc(fillMask, GCHandleType.Pinned);
-            WithPointer(stereo, samples => TeamSpeakCallback.OnEditPostProcessVoiceDataEvent(Handle, clientId, samples, Frames, 2, speakersHandle.AddrOfPinnedObject(), fillMaskHandle.AddrOfPinnedObject()));
-            speakersHandle.Free();
-            fillMaskHandle.Free();
+            uint fillMask = 0b11;
+            fixed (short* samples = stereo)
+            fixed (uint* speakerArray = speakers)
+                TeamSpeakCallback.OnEditPostProcessVoiceDataEvent(Handle, clientId, (IntPtr) samples, Frames, 2, (IntPtr) speakerArray, (IntPtr) (&fillMask));
 
-            return (volume, before, playback, Peak(stereo, 2, 0), Peak(stereo, 2, 1), fillMask[0]);
+            return (volume, before, Peak(mono, 1, 0), Peak(stereo, 2, 0), Peak(stereo, 2, 1), fillMask);
         }
 
         /// <summary>
         /// A captured buffer of the own microphone through the plugin.
         /// </summary>
-        public (int Before, int After, int Edited) Capture(short amplitude)
+        public unsafe (int Before, int After, int Edited) Capture(short amplitude)
         {
-            short[] mono = Signal(amplitude, 1);
+            short[] mono = Signal(amplitude);
             int before = Peak(mono, 1, 0);
             int edited = 0;
-            WithPointer(mono, samples => TeamSpeakCallback.OnEditCapturedVoiceDataEvent(Handle, samples, Frames, 1, ref edited));
+            fixed (short* samples = mono)
+                TeamSpeakCallback.OnEditCapturedVoiceDataEvent(Handle, (IntPtr) samples, Frames, 1, ref edited);
             return (before, Peak(mono, 1, 0), edited);
         }
 
         /// <summary>
-        /// A 200 Hz tone at 48 kHz, interleaved over the channels.
+        /// A 200 Hz tone at 48 kHz.
         /// </summary>
-        public static short[] Signal(short amplitude, int channels)
+        public static short[] Signal(short amplitude)
         {
-            short[] samples = new short[Frames * channels];
-            for (int i = 0; i < samples.Length; i++)
-                samples[i] = (short) (amplitude * Math.Sin(2 * Math.PI * 200 * (i / channels) / 48000.0));
-            return samples;
+            return Enumerable.Range(0, Frames).Select(i => (short) (amplitude * Math.Sin(2 * Math.PI * 200 * i / 48000.0))).ToArray();
         }
 
         public static int Peak(short[] samples, int channels, int channel)
         {
             return samples.Where((sample, i) => i % channels == channel).Max(sample => Math.Abs((int) sample));
-        }
-
-        public static void WithPointer(short[] samples, Action<IntPtr> action)
-        {
-            GCHandle handle = GCHandle.Alloc(samples, GCHandleType.Pinned);
-            try
-            {
-                action(handle.AddrOfPinnedObject());
-            }
-            finally
-            {
-                handle.Free();
-            }
         }
 
         public void Print(string text)
