@@ -72,6 +72,7 @@ namespace Tests
                 Assert.True(session.Logged("Could not parse message: null"));
                 Assert.True(session.Logged("Non-executable message"));
                 Assert.True(session.Logged("Message: no json"));
+                Assert.DoesNotContain("WebSocketOnMessage: null", session.Host.Log);
                 Assert.True(game.IsOpen);
             }
         }
