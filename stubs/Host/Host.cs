@@ -230,18 +230,17 @@ namespace Host
         private uint Call(string what, bool ok)
         {
             Print("host: " + what + (ok ? "" : " (refused)"));
-            return (uint) (ok ? Error.ERROR_ok : Error.ERROR_undefined);
+            return Result(ok);
         }
 
         private static IntPtr Utf8(string value) => TeamSpeak.Base.AllocConvertManagedStringToNativeUtf8(value);
 
-        private static IntPtr ZeroEnded<T>(IEnumerable<T> values, Func<T, long> toLong, int size)
+        private static IntPtr ZeroEnded(long[] values, int size)
         {
-            T[] items = values.ToArray();
-            IntPtr result = Marshal.AllocHGlobal((items.Length + 1) * size);
-            for (int i = 0; i <= items.Length; i++)
+            IntPtr result = Marshal.AllocHGlobal((values.Length + 1) * size);
+            for (int i = 0; i <= values.Length; i++)
             {
-                long value = i < items.Length ? toLong(items[i]) : 0;
+                long value = i < values.Length ? values[i] : 0;
                 if (size == sizeof(ulong))
                     Marshal.WriteInt64(result, i * size, value);
                 else
@@ -249,6 +248,8 @@ namespace Host
             }
             return result;
         }
+
+        private static uint Result(bool ok) => (uint) (ok ? Error.ERROR_ok : Error.ERROR_undefined);
 
         private bool IsServer(ulong handle) => handle == Handle && Connected;
 
@@ -258,30 +259,30 @@ namespace Host
             {
                 getServerConnectionHandlerList = (out IntPtr result) =>
                 {
-                    result = ZeroEnded(new[] { Handle }, handle => (long) handle, sizeof(ulong));
+                    result = ZeroEnded(new[] { (long) Handle }, sizeof(ulong));
                     return 0;
                 },
                 getServerVariableAsString = (ulong handle, UIntPtr flag, out IntPtr result) =>
                 {
                     bool ok = IsServer(handle) && (uint) flag == (uint) VirtualServerProperty.VIRTUALSERVER_UNIQUE_IDENTIFIER;
                     result = ok ? Utf8(ServerUniqueIdentifier) : IntPtr.Zero;
-                    return ok ? 0 : (uint) Error.ERROR_undefined;
+                    return Result(ok);
                 },
                 getClientID = (ulong handle, out ushort result) =>
                 {
                     result = LocalClientId;
-                    return IsServer(handle) ? 0 : (uint) Error.ERROR_undefined;
+                    return Result(IsServer(handle));
                 },
                 getClientList = (ulong handle, out IntPtr result) =>
                 {
-                    result = IsServer(handle) ? ZeroEnded(Clients.Keys, id => id, sizeof(ushort)) : IntPtr.Zero;
-                    return IsServer(handle) ? 0 : (uint) Error.ERROR_undefined;
+                    result = IsServer(handle) ? ZeroEnded(Clients.Keys.Select(id => (long) id).ToArray(), sizeof(ushort)) : IntPtr.Zero;
+                    return Result(IsServer(handle));
                 },
                 getClientVariableAsString = (ulong handle, ushort clientId, UIntPtr flag, out IntPtr result) =>
                 {
                     result = IntPtr.Zero;
                     if (!IsServer(handle) || !Clients.TryGetValue(clientId, out HostClient client))
-                        return (uint) Error.ERROR_undefined;
+                        return Result(false);
 
                     result = Utf8((ClientProperty) (uint) flag == ClientProperty.CLIENT_META_DATA ? client.MetaData : client.Nickname);
                     return 0;
@@ -289,7 +290,7 @@ namespace Host
                 getClientSelfVariableAsInt = (ulong handle, UIntPtr flag, out int result) =>
                 {
                     bool ok = SelfFlags.TryGetValue((ClientProperty) (uint) flag, out result);
-                    return IsServer(handle) && ok ? 0 : (uint) Error.ERROR_undefined;
+                    return Result(IsServer(handle) && ok);
                 },
                 setClientSelfVariableAsString = (handle, flag, value) =>
                 {
@@ -300,12 +301,12 @@ namespace Host
 
                     return Call($"own {(ClientProperty) (uint) flag} = {value}", IsServer(handle));
                 },
-                flushClientSelfUpdates = (handle, returnCode) => IsServer(handle) ? 0 : (uint) Error.ERROR_undefined,
+                flushClientSelfUpdates = (handle, returnCode) => Result(IsServer(handle)),
                 getChannelOfClient = (ulong handle, ushort clientId, out ulong result) =>
                 {
                     bool ok = IsServer(handle) && Clients.TryGetValue(clientId, out _);
                     result = ok ? Clients[clientId].ChannelId : 0;
-                    return ok ? 0 : (uint) Error.ERROR_undefined;
+                    return Result(ok);
                 },
                 requestClientMove = (handle, clientId, newChannelId, password, returnCode) =>
                 {
