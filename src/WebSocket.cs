@@ -279,7 +279,14 @@ namespace SaltyChat
 
         internal void Stop()
         {
-            foreach (var connection in _webSocketConnections.ToArray())
+            IWebSocketConnection[] connections;
+
+            lock (_webSocketConnections)
+            {
+                connections = _webSocketConnections.ToArray();
+            }
+
+            foreach (var connection in connections)
             {
                 connection.Close();
             }
@@ -292,7 +299,14 @@ namespace SaltyChat
 
         internal void Broadcast(object message)
         {
-            foreach (var connection in _webSocketConnections.ToArray())
+            IWebSocketConnection[] connections;
+
+            lock (_webSocketConnections)
+            {
+                connections = _webSocketConnections.ToArray();
+            }
+
+            foreach (var connection in connections)
             {
                 Send(connection, message);
             }
