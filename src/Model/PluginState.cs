@@ -1,15 +1,3 @@
-using System;
-using System.IO.Pipes;
-using System.Windows;
-using System.Windows.Threading;
-using System.Windows.Forms;
-using M = SaltyChat.Model;
-using System.Net.Http;
-using Application = System.Windows.Application;
-using MessageBox = System.Windows.MessageBox;
-using System.IO.Compression;
-using System.Net.Http.Headers;
-
 namespace SaltyChat.Model
 {
     public class PluginState
