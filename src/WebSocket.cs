@@ -202,12 +202,12 @@ namespace SaltyChat
                                 updateRadioGameInstance.OnUpdateRadioChannelMembers(pluginCommand.ConvertParameter<RadioChannelMemberUpdate>());
                                 break;
                             case Command.RemoveRadioChannelMember:
-                                if (!Base.TryGetGameInstance(pluginCommand.ServerUniqueIdentifier, out var rejectRadioGameInstance))
+                                if (!Base.TryGetGameInstance(pluginCommand.ServerUniqueIdentifier, out var leaveRadioGameInstance))
                                 {
                                     return;
                                 }
 
-                                rejectRadioGameInstance.OnRemoveRadioChannelMember(pluginCommand.ConvertParameter<RadioChannelMember>());
+                                leaveRadioGameInstance.OnRemoveRadioChannelMember(pluginCommand.ConvertParameter<RadioChannelMember>());
                                 break;
                             case Command.PlaySound:
                                 if (!Base.TryGetGameInstance(pluginCommand.ServerUniqueIdentifier, out var soundGameInstance))
